@@ -77,12 +77,12 @@ namespace ScriptTable
 
             Database db = SMOserver.Databases[DatabaseName];
 
-            // Remove any trailing backslashes
-            while (SaveDir.EndsWith("\\"))
+            // Remove any trailing directory separators
+            while (SaveDir.EndsWith(Path.DirectorySeparatorChar))
                 SaveDir = SaveDir.Substring(0, SaveDir.Length - 1);
-            // Trailing backslashes are trimmed and exactly one is added back. "C:\out\\" becomes
-            // "C:\out\".
-            SaveDir += "\\";
+            // Trailing separators are trimmed and exactly one is added back. "C:\out\\" becomes
+            // "C:\out\", and "out//" becomes "out/".
+            SaveDir += Path.DirectorySeparatorChar;
 
             // Check if the output directory exists and, if not, create it.
 
@@ -274,14 +274,14 @@ namespace ScriptTable
 
 
             // create the keys directory
-            string keydir = SaveDir + "\\Keys";
+            string keydir = SaveDir + Path.DirectorySeparatorChar + "Keys";
             if (Directory.Exists(keydir) == false)
             {
                 Directory.CreateDirectory(keydir);
             }
 
             // create the indexes directory
-            string idxdir = SaveDir + "\\Indexes";
+            string idxdir = SaveDir + Path.DirectorySeparatorChar + "Indexes";
             if (Directory.Exists(idxdir) == false)
             {
                 Directory.CreateDirectory(idxdir);
@@ -302,22 +302,22 @@ namespace ScriptTable
 
                 if (idxproc.IndexKeyType.ToString() == "DriUniqueKey")
                 {
-                    idxfilename = keydir + "\\" + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(idxproc.Name) + ".ukey.sql";
+                    idxfilename = keydir + Path.DirectorySeparatorChar + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(idxproc.Name) + ".ukey.sql";
                 }
                 else if (idxproc.IndexKeyType.ToString() == "DriPrimaryKey")
                 {
-                    idxfilename = keydir + "\\" + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(idxproc.Name) + ".pkey.sql";
+                    idxfilename = keydir + Path.DirectorySeparatorChar + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(idxproc.Name) + ".pkey.sql";
                 }
                 else
                 {
-                    idxfilename = idxdir + "\\" + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(idxproc.Name) + ".index.sql";
+                    idxfilename = idxdir + Path.DirectorySeparatorChar + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(idxproc.Name) + ".index.sql";
                 }
 
                 ScriptIt(objarray, scrp, idxfilename);
             }
 
             // Create the triggers directory and write the triggers out
-            string trigdir = SaveDir + "\\Triggers";
+            string trigdir = SaveDir + Path.DirectorySeparatorChar + "Triggers";
             if (Directory.Exists(trigdir) == false)
             {
                 Directory.CreateDirectory(trigdir);
@@ -330,7 +330,7 @@ namespace ScriptTable
                 Console.WriteLine("    Trigger: " + trigproc.Name);
                 objarray[0] = trigproc.Urn;
 
-                string trigfilename = trigdir + "\\" + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(trigproc.Name) + ".trigger.sql";
+                string trigfilename = trigdir + Path.DirectorySeparatorChar + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(trigproc.Name) + ".trigger.sql";
 
                 ScriptIt(objarray, scrp, trigfilename);
 
@@ -338,7 +338,7 @@ namespace ScriptTable
 
             // create the Constraints directory
 
-            string concdir = SaveDir + "\\Constraints";
+            string concdir = SaveDir + Path.DirectorySeparatorChar + "Constraints";
             if (Directory.Exists(concdir) == false)
             {
                 Directory.CreateDirectory(concdir);
@@ -355,7 +355,7 @@ namespace ScriptTable
                 Console.WriteLine("    Constraint: " + check.Name);
                 objarray[0] = check.Urn;
 
-                string checkfilename = concdir + "\\" + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(check.Name) + ".chkconst.sql";
+                string checkfilename = concdir + Path.DirectorySeparatorChar + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(check.Name) + ".chkconst.sql";
                 ScriptIt(objarray, scrp, checkfilename);
             }
 
@@ -377,7 +377,7 @@ namespace ScriptTable
                     Console.WriteLine("    Constraint: " + colproc.DefaultConstraint.Name);
                     objarray[0] = colproc.DefaultConstraint.Urn;
 
-                    string defcheckfilename = defconcdir + "\\" + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(colproc.DefaultConstraint.Name) + ".defconst.sql";
+                    string defcheckfilename = defconcdir + Path.DirectorySeparatorChar + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(colproc.DefaultConstraint.Name) + ".defconst.sql";
                     ScriptIt(objarray, scrp, defcheckfilename);
                 }
             }
@@ -394,7 +394,7 @@ namespace ScriptTable
                 Console.WriteLine("    Foreign Key: " + fkey.Name);
                 objarray[0] = fkey.Urn;
 
-                string fkeyfilename = keydir + "\\" + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(fkey.Name) + ".fkey.sql";
+                string fkeyfilename = keydir + Path.DirectorySeparatorChar + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(fkey.Name) + ".fkey.sql";
                 ScriptIt(objarray, scrp, fkeyfilename);
             }
 
