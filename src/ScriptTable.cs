@@ -194,7 +194,7 @@ namespace ScriptTable
                 SqlCommand cmd = new SqlCommand(sql, conn);
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.CommandText = "sp_helprotect";
-                cmd.Parameters.AddWithValue("@name", tb.Name);
+                cmd.Parameters.AddWithValue("@name", "[" + tb.Schema + "].[" + tb.Name + "]");
                 cmd.Parameters.AddWithValue("@grantorname", tb.Schema);
                 SqlDataReader reader = null;
                 try
@@ -236,7 +236,7 @@ namespace ScriptTable
                             }
                             sqlOpt = sqlOpt + " ON [" + reader["Owner"].ToString().Trim() +
                                                     "].[" + reader["Object"].ToString().Trim() +
-                                                    "] TO " + reader["Grantee"].ToString().Trim();
+                                                    "] TO [" + reader["Grantee"].ToString().Trim() + "]";
                             if (reader["ProtectType"].ToString() == "Grant_WGO ")
                             {
                                 sqlOpt = sqlOpt + " WITH GRANT OPTION";
@@ -268,8 +268,9 @@ namespace ScriptTable
                             fileStream.Dispose();
                         }
                     }
-                    conn.Close();
+                    reader.Close();
                 }
+                conn.Close();
             }
 
 

@@ -107,9 +107,12 @@ namespace Microsoft.SqlServer.Management.Smo
             }
         }
 
-        // One row for each permission on the tables named name that grantor granted.
+        // One row for each permission on the table name ("owner.table" or "[owner].[table]"; a bare
+        // name is dbo's, as for a login that owns nothing) that grantor granted.
         private static void HelpProtect(BinaryWriter w, Database database, string name, string grantor)
         {
+            string[] parts = name.Trim('[', ']').Split(name.StartsWith("[") ? "].[" : ".", 2);
+            string owner = parts.Length == 2 ? parts[0] : "dbo";
             string[] columns = { "Owner", "Object", "Grantee", "Grantor", "ProtectType", "Action", "Column" };
             w.Write((byte)0x81);
             w.Write((ushort)columns.Length);
@@ -123,7 +126,8 @@ namespace Microsoft.SqlServer.Management.Smo
                 VarChar(w, column);
             }
             List<string[]> rows = (from t in database.Element.Elements("table")
-                                   where t.Attribute("name").Value.Equals(name, StringComparison.OrdinalIgnoreCase)
+                                   where t.Attribute("name").Value.Equals(parts[^1], StringComparison.OrdinalIgnoreCase)
+                                   where t.Attribute("schema").Value.Equals(owner, StringComparison.OrdinalIgnoreCase)
                                    from p in t.Elements("permission")
                                    where p.Attribute("grantor").Value.Equals(grantor, StringComparison.OrdinalIgnoreCase)
                                    let action = p.Attribute("action").Value
