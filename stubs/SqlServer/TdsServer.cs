@@ -125,15 +125,14 @@ namespace Microsoft.SqlServer.Management.Smo
                 w.Write(Collation);
                 VarChar(w, column);
             }
-            List<string[]> rows = (from t in database.Element.Elements("table")
-                                   where t.Attribute("name").Value.Equals(parts[^1], StringComparison.OrdinalIgnoreCase)
-                                   where t.Attribute("schema").Value.Equals(owner, StringComparison.OrdinalIgnoreCase)
-                                   from p in t.Elements("permission")
+            List<string[]> rows = (from t in new[] { database.Tables[parts[^1], owner] }
+                                   where t != null
+                                   from p in t.Element.Elements("permission")
                                    where p.Attribute("grantor").Value.Equals(grantor, StringComparison.OrdinalIgnoreCase)
                                    let action = p.Attribute("action").Value
                                    select new[]
                                    {
-                                       t.Attribute("schema").Value, t.Attribute("name").Value, p.Attribute("grantee").Value,
+                                       t.Schema, t.Name, p.Attribute("grantee").Value,
                                        p.Attribute("grantor").Value, p.Attribute("type").Value.PadRight(10), action,
                                        (string)p.Attribute("column") ?? (action is "Select" or "Update" or "References" ? "(All+New)" : ".")
                                    }).ToList();
