@@ -140,15 +140,15 @@ namespace ScriptTable
             // Use fully qualified name as the new parameter to tableName if necessary.
             string owner = "dbo";
             // The name is split only at the first dot. "sales.Orders" gives owner "sales" and
-            // table "Orders", and "a.b.c" gives owner "a" and table "b.c". A leading dot (y == 0)
+            // table "Orders", and "a.b.c" gives owner "a" and table "b.c". A leading dot (dot == 0)
             // is not treated as a separator.
-            int y = tableName.IndexOf(".", 0);
+            int dot = tableName.IndexOf(".", 0);
 
             // Without a dot, the owner stays "dbo".
-            if (y > 0)
+            if (dot > 0)
             {
-                owner = tableName.Substring(0, y);
-                tableName = tableName.Substring(y + 1);
+                owner = tableName.Substring(0, dot);
+                tableName = tableName.Substring(dot + 1);
             }
 
             Table tb = SMOserver.Databases[DatabaseName].Tables[tableName, owner];
@@ -252,10 +252,10 @@ namespace ScriptTable
                         // Append mode keeps the table script that ScriptIt already wrote and adds
                         // the permission statements after it.
                         FileStream fileStream = new FileStream(tablefilename, FileMode.Append, FileAccess.Write);
-                        StreamWriter sr = new StreamWriter(fileStream, System.Text.Encoding.ASCII);
+                        StreamWriter sw = new StreamWriter(fileStream, System.Text.Encoding.ASCII);
                         try
                         {
-                            sr.Write(sqlOpt);
+                            sw.Write(sqlOpt);
                         }
                         catch (Exception e)
                         {
@@ -263,8 +263,8 @@ namespace ScriptTable
                         }
                         finally
                         {
-                            sr.Flush();
-                            sr.Dispose();
+                            sw.Flush();
+                            sw.Dispose();
                             fileStream.Dispose();
                         }
                     }
