@@ -189,11 +189,8 @@ namespace ScriptTable
                 SqlConnection conn = new SqlConnection(connectionString);
                 conn.Open();
 
-                string sql = "";
-
-                SqlCommand cmd = new SqlCommand(sql, conn);
+                SqlCommand cmd = new SqlCommand("sp_helprotect", conn);
                 cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = "sp_helprotect";
                 cmd.Parameters.AddWithValue("@name", "[" + tb.Schema + "].[" + tb.Name + "]");
                 cmd.Parameters.AddWithValue("@grantorname", tb.Schema);
                 SqlDataReader reader = null;
@@ -365,7 +362,6 @@ namespace ScriptTable
             scrp.Options.DriChecks = false;
             // Default constraints share the Constraints folder with check constraints. The
             // .defconst suffix keeps their file names apart.
-            string defconcdir = concdir;
 
             catalogEnumerator = tb.Columns.GetEnumerator();
             while (catalogEnumerator.MoveNext())
@@ -378,7 +374,7 @@ namespace ScriptTable
                     Console.WriteLine("    Constraint: " + colproc.DefaultConstraint.Name);
                     objarray[0] = colproc.DefaultConstraint.Urn;
 
-                    string defcheckfilename = defconcdir + Path.DirectorySeparatorChar + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(colproc.DefaultConstraint.Name) + ".defconst.sql";
+                    string defcheckfilename = concdir + Path.DirectorySeparatorChar + Scrub(tb.Schema) + "." + Scrub(tb.Name) + "." + Scrub(colproc.DefaultConstraint.Name) + ".defconst.sql";
                     ScriptIt(objarray, scrp, defcheckfilename);
                 }
             }
