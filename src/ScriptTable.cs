@@ -26,7 +26,7 @@ namespace ScriptTable
             DateTime StartTime = System.DateTime.Now;
             string SaveDir;         // The path to create the resulting directories in.
             string ServerName;      // The name of the Server instance to connect to (including instance name if applicable)
-             string DatabaseName;    // The name of the Database that the object resides in.
+            string DatabaseName;    // The name of the Database that the object resides in.
             string tableName;       // The name of the table to be scripted.
 
             // Only four or six arguments are accepted. Any other count prints usage and exits.
@@ -379,7 +379,7 @@ namespace ScriptTable
                 }
             }
 
-            // foriegn key constraints
+            // foreign key constraints
 
             scrp.Options.DriForeignKeys = true;
             scrp.Options.SchemaQualifyForeignKeysReferences = true; 
